@@ -225,6 +225,8 @@ namespace KerbalNews
 
         private void Outside(GameEvents.FromToAction<Part, Part> action) { Want("eva", big: true); }
 
+        private void Docked(GameEvents.FromToAction<Part, Part> action) { Want("dock", big: true); }
+
         private void NewWorld(GameEvents.FromToAction<CelestialBody, CelestialBody> action) { Want("newworld", big: true); }
 
         private void Flag(Vessel vessel) { Want("flag", big: true); }
