@@ -1,8 +1,11 @@
 // The game's part in the tests: one game started with the plug-in, a PluginData folder of the tests'
 // own made once, flights loaded with a vessel the test makes, and the player's keys and clicks.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Keystone;
 using KerbalNews;
 using UnityEngine;
@@ -35,23 +38,25 @@ static class Play
     public static Mod Page { get { return Kit.Find("Kerbal News"); } }
     public static T Row<T>(string key) where T : Row { return (T)Page.Row(key); }
 
-    // A new flight with the vessel on the pad, the channel's settings back as installed and on.
+    // A new flight with the vessel on the pad, the channel's settings back as installed and on, and
+    // his box down.
     public static Vessel Flight(string landedAt = "LaunchPad")
     {
-        if (Row<Toggle>("on").Value) { Row<Toggle>("on").Value = false; Engine.Step(Frame); }
+        Row<Toggle>("on").Value = false;
         HighLogic.LoadScene(GameScenes.MAINMENU);
         Engine.Run(0.2f, Frame);
         foreach (var slider in Page.Rows.OfType<Slider>()) slider.Value = slider.Key switch { "size" => 0.28f, "static" => 0.7f, "grow" => 0.45f, "spell" => 90f, "gap" => 3f, _ => 0.9f };
         Row<Choice>("corner").Index = 0;
         Row<Choice>("chatter").Index = 1;
         Row<Toggle>("captions").Value = true;
-        Row<Toggle>("on").Value = true;
         GameSettings.VOICE_VOLUME = 1f;
         TimeWarp.CurrentRate = 1f;
         ScreenMessages.Posted.Clear();
         FlightGlobals.ActiveVessel = new Vessel { vesselName = "Tester", landedAt = landedAt, mainBody = Home, worldPosition = new Vector3d(0, 600000, 0) };
         HighLogic.LoadScene(GameScenes.FLIGHT);
+        // A frame with the channel off forgets a box left up by the last flight.
         Engine.Step(Frame);
+        Row<Toggle>("on").Value = true;
         return FlightGlobals.ActiveVessel;
     }
 
@@ -61,7 +66,19 @@ static class Play
         Engine.Press(KeyCode.N);
         Engine.Step(Frame);
         Engine.Release(KeyCode.LeftAlt);
+        // The newsroom's models are read on a worker thread: frames of no length give it the real
+        // time that the game's frames would.
+        for (var t = Stopwatch.StartNew(); Studio.Said == "being made (1 of 4)" && t.ElapsedMilliseconds < 10000;)
+        {
+            Thread.Sleep(1);
+            Engine.Step(0f);
+        }
     }
+
+    // This flight's news, and its newsroom.
+    public static News News { get { return Engine.Roots.Select(g => g.GetComponent<News>()).FirstOrDefault(n => n != null); } }
+    public static Studio Studio { get { return (Studio)Field(News, "studio"); } }
+    public static object Field(object o, string name) { return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
 
     public static void Run(float seconds) { Engine.Run(seconds, Frame); }
 

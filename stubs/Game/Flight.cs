@@ -32,14 +32,14 @@ public static class FlightGlobals
         KerbalPortraitGallery.Instance = new KerbalPortraitGallery { portraitPrefab = new KerbalPortrait { overlayImg = new Texture2D(48, 48) { name = "portraitStatic" } } };
     }
 
-    // A recovery as the game does it: requested for the active vessel, the space centre loads, and
-    // the recovery is reported there.
+    // A recovery as the game does it: requested for the active vessel, the space centre loads a
+    // frame later (what the request started has its Start first), and the recovery is reported there.
     public static void Recover()
     {
-        var craft = ActiveVessel;
-        GameEvents.OnVesselRecoveryRequested.Fire(craft);
+        GameEvents.OnVesselRecoveryRequested.Fire(ActiveVessel);
+        Engine.Step(Time.deltaTime > 0f ? Time.deltaTime : 1f / 30f);
         HighLogic.LoadScene(GameScenes.SPACECENTER);
-        GameEvents.onVesselRecovered.Fire(new ProtoVessel { vesselName = craft.vesselName }, false);
+        GameEvents.onVesselRecovered.Fire(new ProtoVessel(), false);
     }
 }
 
@@ -122,12 +122,6 @@ public class ModuleWheelBase : PartModule
     public WheelType wheelType;
 }
 
-public sealed class ProtoVessel
-{
-    public string vesselName;
-}
+public sealed class ProtoVessel { }
 
-public sealed class ScienceSubject
-{
-    public string id, title;
-}
+public sealed class ScienceSubject { }

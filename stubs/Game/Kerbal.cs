@@ -1,6 +1,7 @@
 // Stand-in for the game's kerbal (AssetBase.GetPrefab("kerbalMale")): a blank placeholder, not the
 // game's art. A box of a body skinned to a spine, a head with the jaw and lip bones where a mouth
-// would have them, a helmet and visor, a grey body texture and an animator's two parameters.
+// would have them, a helmet and visor, a grey body texture and an animator's two parameters, the
+// helmet on.
 using System.Linq;
 using UnityEngine;
 
@@ -29,6 +30,8 @@ static class Kerbal
             new AnimatorControllerParameter { name = "Expression", type = AnimatorControllerParameterType.Float },
             new AnimatorControllerParameter { name = "hasHelmet", type = AnimatorControllerParameterType.Bool },
         };
+        // Kerbals in flight wear their helmets.
+        face.SetBool(Animator.StringToHash("hasHelmet"), true);
         kerbal.AddComponent<Collider>();
         kerbal.AddComponent<Rigidbody>();
 

@@ -76,7 +76,7 @@ namespace UnityEngine
         // RIFF chunks: "fmt " gives the layout, "data" the samples (PCM of 8 to 32 bits, or float).
         static AudioClip Wave(byte[] bytes)
         {
-            var read = new BinaryReader(new MemoryStream(bytes));
+            var read = new BinaryReader(new MemoryStream(bytes), System.Text.Encoding.ASCII);
             if (new string(read.ReadChars(4)) != "RIFF") throw new InvalidDataException("not RIFF");
             read.ReadInt32();
             if (new string(read.ReadChars(4)) != "WAVE") throw new InvalidDataException("not WAVE");
@@ -88,12 +88,16 @@ namespace UnityEngine
                 long next = read.BaseStream.Position + size + (size & 1);
                 if (chunk == "fmt ")
                 {
-                    format = read.ReadInt16(); channels = read.ReadInt16(); rate = read.ReadInt32();
+                    format = read.ReadUInt16(); channels = read.ReadInt16(); rate = read.ReadInt32();
                     read.ReadInt32(); read.ReadInt16(); bits = read.ReadInt16();
+                    // The extensible form gives its real format at the start of its sub-format.
+                    if (format == 0xFFFE && size >= 40) { read.ReadBytes(8); format = read.ReadUInt16(); }
                 }
                 else if (chunk == "data")
                 {
                     if (channels <= 0 || bits <= 0) throw new InvalidDataException("data before fmt");
+                    // Only PCM and float are decoded; a compressed WAV fails.
+                    if (format != 1 && format != 3) throw new InvalidDataException("not PCM");
                     int width = bits / 8;
                     var samples = new float[Math.Min(size, bytes.Length - (int)read.BaseStream.Position) / width];
                     for (int i = 0; i < samples.Length; i++) samples[i] = Sample(read, format, bits);
@@ -148,10 +152,16 @@ namespace UnityEngine.Networking
         public bool isNetworkError, isHttpError;
         public string error;
 
-        // Reads the file behind a file URI; the operation is done once it is read, or failed.
+        // Reads the file behind a file URI; the operation is done once it is read, or failed (a missing
+        // file, or a URI that is not a file's, is a network error).
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            try { downloadHandler.data = File.ReadAllBytes(new Uri(url).LocalPath); }
+            try
+            {
+                var uri = new Uri(url);
+                if (!uri.IsFile) throw new IOException("only file URIs are read here");
+                downloadHandler.data = File.ReadAllBytes(uri.LocalPath);
+            }
             catch (Exception e) { isNetworkError = true; error = e.Message; }
             return new UnityWebRequestAsyncOperation { isDone = true };
         }

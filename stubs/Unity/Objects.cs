@@ -338,7 +338,8 @@ namespace UnityEngine
             return copy;
         }
 
-        // Fields holding an object of the original tree, or an array of them, now hold the copy's.
+        // Fields holding an object of the original tree, or an array of them, now hold the copy's; a
+        // list or a table is copied, so the copy's state is its own.
         static void Repoint(Object copy, Dictionary<Object, Object> copies)
         {
             for (var type = copy.GetType(); type != typeof(Component); type = type.BaseType)
@@ -354,6 +355,7 @@ namespace UnityEngine
                             if (items.GetValue(i) is Object && copies.TryGetValue((Object)items.GetValue(i), out twin)) items.SetValue(twin, i);
                         field.SetValue(copy, items);
                     }
+                    else if (value is ICollection && !(value is Array)) field.SetValue(copy, Activator.CreateInstance(value.GetType(), value));
                 }
         }
     }

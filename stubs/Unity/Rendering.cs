@@ -65,7 +65,12 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> points) { vertices.Clear(); vertices.AddRange(points); }
         public void SetNormals(List<Vector3> points) { normals = new List<Vector3>(points); }
         public void SetUVs(int channel, List<Vector2> points) { uv = new List<Vector2>(points); }
-        public void SetTriangles(List<int> indices, int submesh) { triangles[submesh] = new List<int>(indices); }
+        // Every index must point at one of the mesh's vertices.
+        public void SetTriangles(List<int> indices, int submesh)
+        {
+            if (indices.Any(i => i < 0 || i >= vertices.Count)) throw new ArgumentException("Failed setting triangles. Some indices are referencing out of bounds vertices.");
+            triangles[submesh] = new List<int>(indices);
+        }
         public int[] GetTriangles(int submesh) { return triangles[submesh].ToArray(); }
 
         public void RecalculateBounds()
