@@ -232,27 +232,15 @@ public class EventsTests
     [Fact]
     public void ARecoveryOnTheAirIsSaidAtTheSpaceCentre()
     {
-        try
-        {
-            Play.Flight();
-            Play.AltN();
-            Play.Until(Play.Of("welcome"));
-            FlightGlobals.Recover();
-            Assert.Equal("waiting for the space centre: recovered", Afterwards.Said);
-            for (int i = 0; i < 300 && !Play.Labels.Contains("KNN: " + Play.Of("recovered")); i++) Engine.Step(Play.Frame);
-            Assert.Contains("KNN: " + Play.Of("recovered"), Play.Labels);
-            Play.Run(5f);
-            Assert.Equal("said recovered", Afterwards.Said);
-        }
-        finally { TakeHimDown(); }
-    }
-
-    // His box stays wanted over the scene change; a flight takes it down for the next test.
-    static void TakeHimDown()
-    {
         Play.Flight();
-        Play.Row<Toggle>("on").Value = false;
-        Engine.Step(Play.Frame);
+        Play.AltN();
+        Play.Until(Play.Of("welcome"));
+        FlightGlobals.Recover();
+        Assert.Equal("waiting for the space centre: recovered", Afterwards.Said);
+        for (int i = 0; i < 300 && !Play.Labels.Contains("KNN: " + Play.Of("recovered")); i++) Engine.Step(Play.Frame);
+        Assert.Contains("KNN: " + Play.Of("recovered"), Play.Labels);
+        Play.Run(5f);
+        Assert.Equal("said recovered", Afterwards.Said);
     }
 
     [Fact]
@@ -282,6 +270,5 @@ public class EventsTests
         HighLogic.LoadScene(GameScenes.MAINMENU);
         Engine.Step(Play.Frame);
         Assert.Equal("given up: recovered", Afterwards.Said);
-        TakeHimDown();
     }
 }

@@ -1,10 +1,8 @@
 // The newsroom that opening his box builds: the anchor copied from the game's kerbal, stripped, dyed
 // and dressed, the set with its microphone, the lamps and the camera; and a build that fails.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using KerbalNews;
 using Keystone;
@@ -74,7 +72,7 @@ public class NewsroomTests
             Assert.Contains(GUI.Drawn, d => d.Texture == "Kerbal News: the newsroom");
 
             // The rig is ready; a pose turns the jaw, drops the lower lip and lifts the upper.
-            Assert.True(((MouthRig)Field(studio, "rig")).Ready);
+            Assert.True(((MouthRig)Play.Field(studio, "rig")).Ready);
             Transform jaw = Part(room, "bn_lowerJaw01").transform, low = Part(room, "bn_l_mouthLow_a01").transform, up = Part(room, "bn_r_mouthUp_a01").transform;
             Quaternion shut = jaw.localRotation;
             float lowWas = low.position.y, upWas = up.localPosition.y;
@@ -140,16 +138,13 @@ public class NewsroomTests
         finally { Undress(); }
     }
 
-    // Alt+N, then frames until his studio has built or failed.
+    // Alt+N, and the frames his studio takes to build or fail.
     static Studio Opened()
     {
         Play.AltN();
-        var studio = (Studio)Field(Engine.Roots.Select(g => g.GetComponent<News>()).First(n => n != null), "studio");
-        for (var t = Stopwatch.StartNew(); !studio.Built && !studio.Failed && t.ElapsedMilliseconds < 10000;) Engine.Step(Play.Frame);
-        return studio;
+        Play.Run(0.2f);
+        return Play.Studio;
     }
-
-    static object Field(object o, string name) { return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
 
     static GameObject Room() { return Engine.Roots.Single(g => g.name == "Kerbal News: newsroom"); }
 

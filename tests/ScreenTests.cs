@@ -17,19 +17,12 @@ public class ScreenTests
     static bool Beside { get { return Play.Drawn("Kerbal News: the flight") != null; } }
     static readonly Vector2 Away = new Vector2(-1, -1);
 
-    // Frames until his newsroom is built and drawn, with wall time for its reading thread.
-    static void Built()
-    {
-        for (int i = 0; i < 600 && Play.Drawn("Kerbal News: the newsroom") == null; i++) { System.Threading.Thread.Sleep(5); Engine.Step(Play.Frame); }
-    }
-
     // He comes up over a landed vessel (no pad line) and is live.
     static void Up(int chatter = 1)
     {
         FlightGlobals.ActiveVessel.situation = Vessel.Situations.LANDED;
         Play.Row<Choice>("chatter").Index = chatter;
         Play.AltN();
-        Built();
         Play.Run(1.2f);
     }
 
@@ -238,7 +231,6 @@ public class ScreenTests
         Play.Run(0.3f);
         Assert.NotNull(Play.Drawn("portraitStatic"));
         Assert.Null(Play.Drawn("Kerbal News: static"));
-        Built();
         Play.Run(1.2f);
         Assert.Null(Play.Drawn("portraitStatic"));
         // The portraits left out: his own noise.
@@ -248,7 +240,6 @@ public class ScreenTests
         Play.AltN();
         Play.Run(0.3f);
         Assert.NotNull(Play.Drawn("Kerbal News: static"));
-        Built();
         Play.Run(1.2f);
         Assert.Null(Play.Drawn("Kerbal News: static"));
     }

@@ -1,9 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Threading;
 using KerbalNews;
 using UnityEngine;
 using Xunit;
@@ -45,15 +43,6 @@ public class VoiceTests
         return room.GetComponentsInChildren<Transform>(true).First(t => t.name == "bn_lowerJaw01");
     }
 
-    // Alt+N, then short frames until his newsroom is built: it reads its models on a worker thread,
-    // in real time, which frames stepped at once can outrun.
-    static void OnAir()
-    {
-        Play.AltN();
-        var wall = Stopwatch.StartNew();
-        while (Play.Drawn("Kerbal News: the newsroom") == null && wall.ElapsedMilliseconds < 20000) { Thread.Sleep(1); Engine.Step(0.001f); }
-    }
-
     static float Turned(Quaternion a, Quaternion b) { return 1f - Math.Abs(Quaternion.Dot(a, b)); }
 
     [Fact]
@@ -65,7 +54,7 @@ public class VoiceTests
             Wav("welcome", 0.5f, 4f);
             Wav("pad", 0.5f, 0.5f);
             GameSettings.VOICE_VOLUME = 0.5f;
-            OnAir();
+            Play.AltN();
             Assert.NotNull(Play.Until(Play.Of("welcome")));
             Play.Run(Play.Frame);
             var voice = Voice("News");
@@ -95,7 +84,7 @@ public class VoiceTests
         {
             Play.Flight();
             Wav("welcome", 0.5f, 1.5f);
-            OnAir();
+            Play.AltN();
             Assert.NotNull(Play.Until(Play.Of("welcome")));
             var jaw = Jaw();
             var rest = jaw.localRotation;
@@ -115,7 +104,7 @@ public class VoiceTests
             Play.Flight();
             Wav("welcome", 0.5f, 0.5f);
             Ogg("welcome");
-            OnAir();
+            Play.AltN();
             Assert.NotNull(Play.Until(Play.Of("welcome")));
             Play.Run(Play.Frame);
             var voice = Voice("News");
@@ -133,7 +122,7 @@ public class VoiceTests
         {
             Play.Flight();
             Wav("pad", 0.5f, 3f);
-            OnAir();
+            Play.AltN();
             Assert.NotNull(Play.Until(Play.Of("pad")));
             Play.AltN();
             Assert.Equal(Play.Of("signoff"), Play.Caption);
@@ -151,7 +140,7 @@ public class VoiceTests
         {
             Play.Flight();
             File.WriteAllText(Lines("pad.wav"), "not a recording");
-            OnAir();
+            Play.AltN();
             // 2.5 s and 0.065 s for each of its 17 characters.
             Assert.NotNull(Play.Until(Play.Of("welcome")));
             Play.Run(3.58f);
@@ -177,7 +166,7 @@ public class VoiceTests
             Play.Flight();
             Wav("recovered", 0.5f, 1.5f);
             GameSettings.VOICE_VOLUME = 0.5f;
-            OnAir();
+            Play.AltN();
             Play.Until(Play.Of("welcome"));
             FlightGlobals.Recover();
             Assert.Equal("waiting for the space centre: recovered", Afterwards.Said);
@@ -198,9 +187,6 @@ public class VoiceTests
         {
             Remove("recovered.wav");
             foreach (var g in Engine.Roots.Where(g => g.name == "Kerbal News: afterwards")) UnityEngine.Object.DestroyImmediate(g);
-            // His box, still wanted when the flight ended, comes up in the next: taken down.
-            Play.Flight();
-            Play.AltN();
         }
     }
 }
