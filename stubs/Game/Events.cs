@@ -38,10 +38,7 @@ public class EventData<T1, T2, T3, T4>
     public void Fire(T1 first, T2 second, T3 third, T4 fourth) { foreach (var h in handlers.ToArray()) h(first, second, third, fourth); }
 }
 
-public sealed class EventReport
-{
-    public string msg;
-}
+public sealed class EventReport { }
 
 public static class GameEvents
 {

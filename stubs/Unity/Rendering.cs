@@ -71,7 +71,6 @@ namespace UnityEngine
             if (indices.Any(i => i < 0 || i >= vertices.Count)) throw new ArgumentException("Failed setting triangles. Some indices are referencing out of bounds vertices.");
             triangles[submesh] = new List<int>(indices);
         }
-        public int[] GetTriangles(int submesh) { return triangles[submesh].ToArray(); }
 
         public void RecalculateBounds()
         {
@@ -116,7 +115,6 @@ namespace UnityEngine
         }
 
         public void SetFloat(string property, float value) { floats[property] = value; }
-        public float GetFloat(string property) { float value; return floats.TryGetValue(property, out value) ? value : 0f; }
     }
 
     public class Renderer : Component
