@@ -155,7 +155,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, started;
-        static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
+        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -169,7 +169,7 @@ namespace UnityEngine
         internal void Call(string message)
         {
             MethodInfo method;
-            var key = GetType().FullName + "." + message;
+            var key = (GetType(), message);
             if (!messages.TryGetValue(key, out method))
                 messages[key] = method = GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             if (method == null) return;
