@@ -33,10 +33,10 @@ public class NewsroomTests
             Assert.False(anchor.GetComponent<Animator>().GetBool("hasHelmet"));
 
             // His body's pictures dyed from the kerbal's own pixels; his head's kept.
-            var grey = (Texture2D)Part(AssetBase.GetPrefab("kerbalMale"), "neckRing").GetComponent<Renderer>().sharedMaterials[0].mainTexture;
-            var ring = (Texture2D)Part(room, "neckRing").GetComponent<Renderer>().sharedMaterials[0].mainTexture;
+            var grey = (Texture2D)Part(AssetBase.GetPrefab("kerbalMale"), "collar").GetComponent<Renderer>().sharedMaterials[0].mainTexture;
+            var ring = (Texture2D)Part(room, "collar").GetComponent<Renderer>().sharedMaterials[0].mainTexture;
             Assert.Equal(grey.GetPixels32().Select(Dyed), ring.GetPixels32());
-            Assert.Equal("kerbalHead", Part(room, "headMesh01").GetComponent<Renderer>().sharedMaterials[0].mainTexture.name);
+            Assert.Equal("skin", Part(room, "face").GetComponent<Renderer>().sharedMaterials[0].mainTexture.name);
 
             // The suit worn on his own (copied) bones, the bare body hidden.
             var body = Part(room, "body01").GetComponent<SkinnedMeshRenderer>();
@@ -67,7 +67,7 @@ public class NewsroomTests
             var cam = room.GetComponentInChildren<Camera>();
             Assert.True(cam.enabled);
             Assert.Same(studio.Picture, cam.targetTexture);
-            var face = Part(room, "bn_headPivot_a01").transform.position;
+            var face = Part(room, "head").transform.position;
             Assert.True(Vector3.Dot(cam.transform.forward, (face - cam.transform.position).normalized) > 0.95f);
             Assert.Contains(GUI.Drawn, d => d.Texture == "Kerbal News: the newsroom");
 

@@ -74,7 +74,7 @@ public static class TimeWarp
 
 public sealed class Vessel
 {
-    public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32, ESCAPING = 64, DOCKED = 128 }
+    public enum Situations { LANDED, SPLASHED, PRELAUNCH, FLYING, SUB_ORBITAL, ORBITING, ESCAPING }
 
     public Guid id = Guid.NewGuid();
     public string vesselName = "", landedAt = "";
@@ -111,11 +111,11 @@ public class ModuleEngines : PartModule
 
 public class ModuleParachute : PartModule
 {
-    public enum deploymentStates { STOWED, ACTIVE, SEMIDEPLOYED, DEPLOYED, CUT }
+    public enum deploymentStates { STOWED, SEMIDEPLOYED, DEPLOYED }
     public deploymentStates deploymentState;
 }
 
-public enum WheelType { FREE, MOTORIZED, LEG }
+public enum WheelType { FREE, LEG }
 
 public class ModuleWheelBase : PartModule
 {

@@ -11,13 +11,13 @@ using UnityEngine;
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class KSPAddon : Attribute
 {
-    public enum Startup { Instantly = -2, EveryScene = -1, MainMenu = 2, SpaceCentre = 5, Flight = 7 }
+    public enum Startup { Instantly = -2, EveryScene = -1, Flight = 7 }
     public readonly Startup startup;
     public readonly bool once;
     public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
 }
 
-public enum GameScenes { LOADING = 0, MAINMENU = 2, SPACECENTER = 5, EDITOR = 6, FLIGHT = 7, TRACKSTATION = 8 }
+public enum GameScenes { LOADING = 0, MAINMENU = 2, SPACECENTER = 5, FLIGHT = 7 }
 
 public static class HighLogic
 {

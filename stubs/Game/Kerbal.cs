@@ -35,9 +35,9 @@ static class Kerbal
         kerbal.AddComponent<Collider>();
         kerbal.AddComponent<Rigidbody>();
 
-        var spine = Bone("bn_spA01", kerbal.transform, 0f, 0.3f, 0f);
-        var neck = Bone("bn_neck01", spine, 0f, 0.3f, 0f);
-        var head = Bone("bn_headPivot_a01", neck, 0f, 0.05f, 0f);
+        var spine = Bone("spine", kerbal.transform, 0f, 0.3f, 0f);
+        var neck = Bone("neck", spine, 0f, 0.3f, 0f);
+        var head = Bone("head", neck, 0f, 0.05f, 0f);
         var upper = Bone("bn_upperJaw01", head, 0f, 0.05f, 0.02f);
         Bone("bn_l_mouthUp_a01", upper, -0.02f, -0.02f, 0.08f);
         Bone("bn_r_mouthUp_a01", upper, 0.02f, -0.02f, 0.08f);
@@ -48,25 +48,25 @@ static class Kerbal
         Bone("bn_r_mouthLow_a01", lower, 0.02f, -0.02f, 0.09f);
         Bone("bn_l_mouthLowMid_a01", lower, 0f, -0.025f, 0.095f);
 
-        var grey = new Texture2D(8, 8) { name = "kerbalMainGrey" };
+        var grey = new Texture2D(8, 8) { name = "grey" };
         grey.SetPixels32(Enumerable.Range(0, 64).Select(i => (byte)(i % 2 == 0 ? 200 : 90)).Select(v => new Color32(v, v, v, 255)).ToArray());
-        var skin = new Texture2D(4, 4) { name = "kerbalHead" };
+        var skin = new Texture2D(4, 4) { name = "skin" };
 
         var body = new GameObject("body01").AddComponent<SkinnedMeshRenderer>();
         body.transform.SetParent(kerbal.transform, false);
         var bones = new[] { spine, neck, head };
         body.bones = bones;
         body.rootBone = spine;
-        body.sharedMesh = Box("body01", 0.5f, 0.65f, 0.35f, new Vector3(0, 0.325f, 0));
+        body.sharedMesh = Box("body", 0.5f, 0.65f, 0.35f, new Vector3(0, 0.325f, 0));
         body.sharedMesh.boneWeights = body.sharedMesh.vertices.Select(v => new BoneWeight { boneIndex0 = v.y > 0.5f ? 1 : 0, weight0 = 1f }).ToArray();
         body.sharedMesh.bindposes = bones.Select(b => b.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray();
-        body.sharedMaterials = new[] { Dressed("KerbalBody", grey) };
+        body.sharedMaterials = new[] { Dressed("body", grey) };
 
-        Shape("headMesh01", head, Box("head", 0.3f, 0.3f, 0.3f, new Vector3(0, 0.1f, 0.02f)), Dressed("KerbalHead", skin));
-        Shape("neckRing", neck, Box("neckRing", 0.3f, 0.05f, 0.3f, Vector3.zero), Dressed("KerbalNeckRing", grey));
-        Shape("helmet", head, Box("helmet", 0.45f, 0.45f, 0.45f, new Vector3(0, 0.1f, 0)), Dressed("KerbalHelmet", grey));
-        Shape("visor", head, Box("visor", 0.35f, 0.2f, 0.05f, new Vector3(0, 0.1f, 0.2f)), Dressed("KerbalVisor", grey));
-        var lamp = new GameObject("helmetLight").AddComponent<Light>();
+        Shape("face", head, Box("face", 0.3f, 0.3f, 0.3f, new Vector3(0, 0.1f, 0.02f)), Dressed("head", skin));
+        Shape("collar", neck, Box("collar", 0.3f, 0.05f, 0.3f, Vector3.zero), Dressed("collar", grey));
+        Shape("helmet", head, Box("helmet", 0.45f, 0.45f, 0.45f, new Vector3(0, 0.1f, 0)), Dressed("helmet", grey));
+        Shape("visor", head, Box("visor", 0.35f, 0.2f, 0.05f, new Vector3(0, 0.1f, 0.2f)), Dressed("visor", grey));
+        var lamp = new GameObject("lamp").AddComponent<Light>();
         lamp.transform.SetParent(head, false);
         return kerbal;
     }
@@ -81,7 +81,7 @@ static class Kerbal
 
     static Material Dressed(string name, Texture picture)
     {
-        return new Material(Shader.Find("KSP/Bumped Specular")) { name = name, mainTexture = picture };
+        return new Material(Shader.Find("KSP/Specular")) { name = name, mainTexture = picture };
     }
 
     static Mesh Box(string name, float width, float height, float depth, Vector3 centre)

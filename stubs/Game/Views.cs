@@ -15,7 +15,7 @@ public static class PlanetariumCamera
 
 public sealed class CameraManager
 {
-    public enum CameraMode { Flight, Map, External, IVA, Internal }
+    public enum CameraMode { Flight, Map, IVA, Internal }
     public static CameraManager Instance;
     public CameraMode currentCameraMode = CameraMode.Flight;
 

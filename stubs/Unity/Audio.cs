@@ -7,7 +7,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN, WAV, OGGVORBIS }
+    public enum AudioType { WAV, OGGVORBIS }
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
     public sealed class AudioClip : Object

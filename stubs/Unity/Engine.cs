@@ -100,7 +100,7 @@ namespace UnityEngine
         public static int captureFramerate { get; set; }
     }
 
-    public enum KeyCode { None, N, LeftAlt, RightAlt, Escape }
+    public enum KeyCode { None, N, LeftAlt }
 
     public static class Input
     {
@@ -114,7 +114,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum EventType { MouseDown, MouseUp, Repaint, Layout, Used }
+    public enum EventType { MouseDown, Repaint, Used }
 
     public sealed class Event
     {

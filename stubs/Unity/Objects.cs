@@ -38,7 +38,7 @@ namespace UnityEngine
         internal virtual Object Clone() { return (Object)MemberwiseClone(); }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cylinder, Cube }
 
     public sealed class GameObject : Object
     {

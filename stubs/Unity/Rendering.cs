@@ -9,9 +9,9 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
-    public enum AmbientMode { Skybox, Trilight, Flat, Custom }
-    public enum IndexFormat { UInt16, UInt32 }
-    public enum CameraEvent { BeforeImageEffects, AfterImageEffects, AfterEverything }
+    public enum AmbientMode { Flat }
+    public enum IndexFormat { UInt32 }
+    public enum CameraEvent { AfterImageEffects }
     public enum BuiltinRenderTextureType { CameraTarget }
 
     public sealed class CommandBuffer
@@ -27,17 +27,17 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox, SolidColor, Depth, Nothing }
-    public enum RenderingPath { Forward, DeferredShading }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum CameraClearFlags { Skybox, SolidColor }
+    public enum RenderingPath { Forward }
+    public enum LightType { Directional, Point }
+    public enum LightShadows { None, Soft }
     public enum TextureFormat { RGBA32, ARGB32 }
     public enum RenderTextureFormat { ARGB32 }
     public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp }
     public enum FontStyle { Normal, Bold }
-    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4 }
+    public enum TextAnchor { MiddleLeft, MiddleCenter }
+    public enum AnimatorControllerParameterType { Float, Bool }
 
     public struct BoneWeight
     {
