@@ -53,7 +53,7 @@ public class ScreenTests
             Assert.DoesNotContain(GUI.Drawn, d => Near(d.Rect, button));
             Engine.Mouse = box.center;
             Play.Run(0.3f);
-            Assert.Contains(GUI.Drawn, d => d.Texture == "UnityWhite" && Near(d.Rect, button));
+            Assert.Contains(GUI.Drawn, d => d.Texture == "white" && Near(d.Rect, button));
             Engine.Click(button.center);
             Engine.Step(Play.Frame);
             Assert.Equal(1, hid);

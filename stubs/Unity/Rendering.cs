@@ -68,7 +68,7 @@ namespace UnityEngine
         // Every index must point at one of the mesh's vertices.
         public void SetTriangles(List<int> indices, int submesh)
         {
-            if (indices.Any(i => i < 0 || i >= vertices.Count)) throw new ArgumentException("Failed setting triangles. Some indices are referencing out of bounds vertices.");
+            if (indices.Any(i => i < 0 || i >= vertices.Count)) throw new ArgumentException("A triangle points at a vertex the mesh does not have.");
             triangles[submesh] = new List<int>(indices);
         }
 
@@ -201,7 +201,7 @@ namespace UnityEngine
         {
             get
             {
-                if (white == null) { white = new Texture2D(4, 4) { name = "UnityWhite" }; white.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 16).ToArray()); }
+                if (white == null) { white = new Texture2D(4, 4) { name = "white" }; white.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 16).ToArray()); }
                 return white;
             }
         }
@@ -210,7 +210,7 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colours)
         {
-            if (colours.Length != pixels.Length) throw new ArgumentException("SetPixels32 called with invalid number of pixels in the array");
+            if (colours.Length != pixels.Length) throw new ArgumentException("The pixels given do not fill the texture exactly.");
             pixels = (Color32[])colours.Clone();
         }
 
@@ -389,7 +389,7 @@ namespace UnityEngine
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
             if (typeof(T) != typeof(Font) || path != "Arial.ttf") return null;
-            if (arial == null) arial = new Font { name = "Arial", material = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" } };
+            if (arial == null) arial = new Font { name = "Arial", material = new Material(Shader.Find("KSP/Unlit")) { name = "Arial" } };
             return arial as T;
         }
     }
