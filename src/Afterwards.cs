@@ -96,9 +96,8 @@ namespace KerbalNews
             if (clip != null)
             {
                 voice.clip = clip;
-                // A voice volume of zero or below counts as full volume, so the line is never
-                // muted by that setting.
-                voice.volume = News.Loudness * Mathf.Clamp01(GameSettings.VOICE_VOLUME > 0f ? GameSettings.VOICE_VOLUME : 1f);
+                // The game's voice volume scales his loudness; at zero or below he is silent.
+                voice.volume = News.Loudness * Mathf.Clamp01(GameSettings.VOICE_VOLUME);
                 voice.Play();
                 until = Time.realtimeSinceStartup + clip.length + 0.6f;
             }

@@ -256,7 +256,7 @@ namespace KerbalNews
             if (show == Show.Off || signingOff) return;
             // Filler and welcome do not count as events, so they neither keep the flight beside
             // him nor look eventful.
-            if (ev != "quiet" && ev != "welcome") eventAt = clock;
+            if (!Filler(ev) && ev != "welcome") eventAt = clock;
             if (!Lines.Has(ev)) return;
             // Only the big moments: nothing else.
             if (!big && (int)Chatter == 0) return;
@@ -367,6 +367,13 @@ namespace KerbalNews
                 pick -= studioWeights[i];
             }
             return "quiet";
+        }
+
+        // Whether an event fills the quiet: one of the particular things Spell picks, or the
+        // anchor's own programme.
+        private static bool Filler(string ev)
+        {
+            return ev == "warp" || ev == "night" || ev == "coast" || ev == "rover" || ev == "cruise" || Array.IndexOf(studioKinds, ev) >= 0;
         }
 
         // Lit by the sun: the sun above the horizon as seen from the
@@ -581,7 +588,7 @@ namespace KerbalNews
             if (clock - eventAt < 1f) return true;
             // Lines about a real event keep the flight beside him while they last; the welcome,
             // the filler and the sign-off do not.
-            if (speaking != null && speaking.Event != "welcome" && speaking.Event != "quiet" && speaking.Event != "signoff") return true;
+            if (speaking != null && speaking.Event != "welcome" && !Filler(speaking.Event) && speaking.Event != "signoff") return true;
             Vessel v = FlightGlobals.ActiveVessel;
             return burning && v != null && v.situation != Vessel.Situations.PRELAUNCH;
         }
@@ -660,9 +667,8 @@ namespace KerbalNews
                 if (clipNow != null) Destroy(clipNow);
                 clipNow = clip;
                 voice.clip = clip;
-                // A game voice volume of zero is taken as full volume; only a positive setting
-                // scales his loudness.
-                voice.volume = Loudness * Mathf.Clamp01(GameSettings.VOICE_VOLUME > 0 ? GameSettings.VOICE_VOLUME : 1f);
+                // The game's voice volume scales his loudness; at zero he is silent.
+                voice.volume = Loudness * Mathf.Clamp01(GameSettings.VOICE_VOLUME);
                 voice.Play();
                 voiceStarted = true;
             }));

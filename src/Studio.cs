@@ -265,6 +265,8 @@ namespace KerbalNews
                 if (!r.enabled || dressed && r.name == "body01") { notShown += r.sharedMaterials.Length; continue; }
                 foreach (Material m in r.materials)
                 {
+                    // Reading materials made the renderer its own copies, destroyed with the set.
+                    madeMaterials.Add(m);
                     string n = (m.name + " " + (m.mainTexture != null ? m.mainTexture.name : "")).ToLowerInvariant();
                     // Keyed on the material name plus its texture name. One match on either keeps
                     // the original pixels.
@@ -595,9 +597,10 @@ namespace KerbalNews
             g.layer = Layer;
             Renderer r = g.GetComponent<Renderer>();
             // Each primitive gets a new material. Reading r.material would also copy one per
-            // renderer.
+            // renderer. Either way it is the renderer's own, destroyed with the set.
             if (shader != null) { r.material = new Material(shader) { color = colour }; }
             else r.material.color = colour;
+            madeMaterials.Add(r.material);
         }
 
         void Words(string text, Vector3 at, float size, Vector3 front, Color colour)

@@ -67,12 +67,12 @@ public class VoiceTests
             Play.Run(0.4f);
             Assert.Null(Play.Caption);
             Assert.False(voice.isPlaying);
-            // A voice volume of zero counts as full.
+            // A voice volume of zero silences him.
             GameSettings.VOICE_VOLUME = 0f;
             Assert.NotNull(Play.Until(Play.Of("pad")));
             Play.Run(Play.Frame);
             Assert.True(voice.isPlaying);
-            Assert.Equal(0.9f, voice.volume, 4);
+            Assert.Equal(0f, voice.volume, 4);
         }
         finally { Remove("welcome.wav", "pad.wav"); }
     }
