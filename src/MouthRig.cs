@@ -49,33 +49,32 @@ namespace KerbalNews
                 return;
             }
             var centre = (left.position + right.position) * 0.5f;
-            var bet = left.position - right.position;
-            width = bet.magnitude;
-            bet /= Mathf.Max(width, 1e-6f);
+            var acrossNow = left.position - right.position;
+            width = acrossNow.magnitude;
+            acrossNow /= Mathf.Max(width, 1e-6f);
             // Head up with its part along the mouth's width taken away, so up stays at right
             // angles to across.
-            var standsUp = head.up - bet * Vector3.Dot(head.up, bet);
+            var standsUp = head.up - acrossNow * Vector3.Dot(head.up, acrossNow);
             standsUp = standsUp.sqrMagnitude > 1e-8f ? standsUp.normalized : Vector3.up;
-            var out2 = Vector3.Cross(bet, standsUp);
+            var outward = Vector3.Cross(acrossNow, standsUp);
             var middle = lowMiddle != null ? lowMiddle.position : centre;
             // Forward is made to point from the jaw bone toward the lower lip's middle, so it
             // faces out of the face.
-            if (Vector3.Dot(out2, middle - jaw.position) < 0f)
-                out2 = -out2;
-            across = upper.InverseTransformDirection(bet);
+            if (Vector3.Dot(outward, middle - jaw.position) < 0f)
+                outward = -outward;
+            across = upper.InverseTransformDirection(acrossNow);
             up = upper.InverseTransformDirection(standsUp);
-            front = upper.InverseTransformDirection(out2);
+            front = upper.InverseTransformDirection(outward);
             var before = jaw.localRotation;
-            var sideways = jaw.InverseTransformDirection(bet);
-            var hanging = middle;
+            var sideways = jaw.InverseTransformDirection(acrossNow);
             // Turns the jaw ten degrees for a moment to see which way the lip moves, then puts it
             // back; the hinge is chosen so that a positive turn opens the mouth downward.
             jaw.localRotation = before * Quaternion.AngleAxis(10f, sideways);
             var after = lowMiddle != null ? lowMiddle.position : (left.position + right.position) * 0.5f;
             jaw.localRotation = before;
-            hinge = Vector3.Dot(after - hanging, standsUp) <= 0f ? sideways : -sideways;
-            foreach (var lip in upperLip) share[lip] = Share(lip.position, centre, bet);
-            foreach (var lip in lowerLip) share[lip] = Share(lip.position, centre, bet);
+            hinge = Vector3.Dot(after - middle, standsUp) <= 0f ? sideways : -sideways;
+            foreach (var lip in upperLip) share[lip] = Share(lip.position, centre, acrossNow);
+            foreach (var lip in lowerLip) share[lip] = Share(lip.position, centre, acrossNow);
             Said = "mouth rig: " + upperLip.Count + " upper lip bones, " + lowerLip.Count + " lower, the jaw's hinge " + hinge.ToString("F2") + ", " + (width * 100f).ToString("F1") + " cm wide";
         }
 
@@ -96,14 +95,14 @@ namespace KerbalNews
             float tense = Mathf.Clamp01(-bright), rounded = Mathf.Clamp01(bright);
             var acrossNow = upper.TransformDirection(across);
             var standsUp = upper.TransformDirection(up);
-            var out2 = upper.TransformDirection(front);
+            var outward = upper.TransformDirection(front);
             // The jaw's base is taken again if something else has turned it since the last pose.
             if (!jawTurnedOnce || jaw.localRotation != jawTurned) jawBase = jaw.localRotation;
             jaw.localRotation = jawBase * Quaternion.AngleAxis(JawMost * open, hinge);
             jawTurned = jaw.localRotation;
             jawTurnedOnce = true;
-            foreach (var lip in lowerLip) Place(lip, (-standsUp * (Drop * open) + out2 * (Forward * tense)) * (share[lip] * width));
-            foreach (var lip in upperLip) Place(lip, (standsUp * (Lift * open) + out2 * (Forward * tense)) * (share[lip] * width));
+            foreach (var lip in lowerLip) Place(lip, (-standsUp * (Drop * open) + outward * (Forward * tense)) * (share[lip] * width));
+            foreach (var lip in upperLip) Place(lip, (standsUp * (Lift * open) + outward * (Forward * tense)) * (share[lip] * width));
             var centre = (left.position + right.position) * 0.5f;
             // Offsets are fractions of the mouth's width, so heads of any size move in proportion.
             float inward = Out * rounded - In * tense - OpenIn * open;
