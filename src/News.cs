@@ -433,9 +433,9 @@ namespace KerbalNews
                 && Input.GetKeyDown(KeyCode.N)) Key();
             if (!On) windowWanted = false;
             bool wanted = On && windowWanted;
-            // A window already on its way down is shut 0.3 s after offAt, which is FoldTime, the
-            // length of the fold drawn in Draw.
-            if (show != Show.Off && offAt >= 0f && clock - offAt > 0.3f) Close();
+            // A window already on its way down is shut FoldTime after offAt, the length of the
+            // fold drawn in Draw.
+            if (show != Show.Off && offAt >= 0f && clock - offAt > FoldTime) Close();
             if (wanted && show == Show.Off) Open();
             else if (!wanted && show != Show.Off && offAt < 0f) { offAt = clock; RestoreUI(); }   // going: the game's interface with him
             if (show == Show.Off) return;
@@ -449,17 +449,16 @@ namespace KerbalNews
                 else if (clock - onAt > StaticTime - 0.05f) onAt = clock - (StaticTime - 0.05f);
             }
             studio.KeepSunOff();
-            float step = frameStep;
             // whole goes 0 to 1 in GrowTime seconds: with the 0.45 s default and 60 frames a
             // second, about 0.037 a frame.
-            whole = Mathf.MoveTowards(whole, show == Show.Whole ? 1f : 0f, step / GrowTime);
-            // Each eventful frame pushes the end of the busy spell 7 s on (BusyHold), so the
+            whole = Mathf.MoveTowards(whole, show == Show.Whole ? 1f : 0f, frameStep / GrowTime);
+            // Each eventful frame pushes the end of the busy spell BusyHold (7 s) on, so the
             // flight stays beside him until 7 s after the last event.
-            if (show == Show.Whole && Eventful()) busyUntil = clock + 7f;
+            if (show == Show.Whole && Eventful()) busyUntil = clock + BusyHold;
             // The flight only comes in beside him once he fills the screen, never while he is
             // still growing.
             bool asideWanted = show == Show.Whole && whole >= 1f && clock < busyUntil;
-            aside = Mathf.MoveTowards(aside, asideWanted ? 1f : 0f, step / AsideTime);
+            aside = Mathf.MoveTowards(aside, asideWanted ? 1f : 0f, frameStep / AsideTime);
             studio.Aside(Mathf.SmoothStep(0f, 1f, aside));
             studio.Wider(Mathf.SmoothStep(0f, 1f, whole));
             // The flight's own picture is kept going only while it is on screen and no game dialog
@@ -475,11 +474,11 @@ namespace KerbalNews
         private void Key()
         {
             if (!On) return;
-            // Only while he is on the air, past the static and its 0.35 s of clearing, and not
+            // Only while he is on the air, past the static and its ClearTime of clearing, and not
             // going already: a second Alt+N during the signing-off line, or with no signoff line,
             // falls through and takes the window down at once.
             if (windowWanted && !signingOff && show != Show.Off && offAt < 0f
-                && clock - onAt > StaticTime + 0.35f && Lines.Has("signoff")) {
+                && clock - onAt > StaticTime + ClearTime && Lines.Has("signoff")) {
                 signingOff = true;
                 // Anything waiting or being said gives way to the signing-off line; Speak takes
                 // the window down when it ends.
@@ -818,13 +817,13 @@ namespace KerbalNews
             // His window: on his static at first, and - in his whole-screen
             // mode - growing to the screen as it goes, his border with it.
             Rect picture = Between(box, screen, t);
-            // While folding nothing else is drawn; 0.3 s is FoldTime.
-            if (offAt >= 0f) { Fold(picture, Mathf.Clamp01((clock - offAt) / 0.3f)); return; }
+            // While folding nothing else is drawn.
+            if (offAt >= 0f) { Fold(picture, Mathf.Clamp01((clock - offAt) / FoldTime)); return; }
             // The gold border fades out as he grows.
             if (t < 1f) Fill(new Rect(picture.x - 3, picture.y - 3, picture.width + 6, picture.height + 6), new Color(0.85f, 0.6f, 0.1f, 1f - t));
             if (studio.Picture != null) GUI.DrawTexture(picture, studio.Picture, ScaleMode.ScaleAndCrop, false);
             else Fill(picture, Color.black);
-            if (age < StaticTime + 0.35f) Static(picture, age);
+            if (age < StaticTime + ClearTime) Static(picture, age);
             string watching = FlightGlobals.ActiveVessel != null ? FlightGlobals.ActiveVessel.GetDisplayName() : "";
             // The flight, beside him while something is happening.
             if (aside > 0f && t >= 1f) Beside(Inset(aside), aside);
@@ -980,8 +979,8 @@ namespace KerbalNews
         {
             // The static opens from a line to the full picture in its first 0.12 s.
             float opening = Mathf.SmoothStep(0f, 1f, since / 0.12f);
-            // And fades over the 0.35 s after StaticTime.
-            float clearing = 1f - Mathf.Clamp01((since - StaticTime) / 0.35f);
+            // And fades over the ClearTime after StaticTime.
+            float clearing = 1f - Mathf.Clamp01((since - StaticTime) / ClearTime);
             float slice = Mathf.Max(2f, r.height * opening);
             Rect sliver = new Rect(r.x, r.center.y - slice * 0.5f, r.width, slice);
             if (opening < 1f) Fill(r, Color.black);
