@@ -194,20 +194,20 @@ namespace KerbalNews
             Want("staging");
         }
 
-        private void Situation(GameEvents.HostedFromToAction<Vessel, Vessel.Situations> host)
+        private void Situation(GameEvents.HostedFromToAction<Vessel, Vessel.Situations> change)
         {
-            if (!Ours(host.host)) return;
+            if (!Ours(change.host)) return;
             // Landing and splashing down only count coming from flight or a suborbital arc; a
             // vessel settling from PRELAUNCH says nothing.
-            bool wasLower = host.from == Vessel.Situations.FLYING || host.from == Vessel.Situations.SUB_ORBITAL;
-            switch (host.to) {
+            bool wasFlying = change.from == Vessel.Situations.FLYING || change.from == Vessel.Situations.SUB_ORBITAL;
+            switch (change.to) {
                 case Vessel.Situations.LANDED:
-                    if (!wasLower) break;
-                    bool away = host.host.mainBody != null && host.host.mainBody != FlightGlobals.GetHomeBody();
+                    if (!wasFlying) break;
+                    bool away = change.host.mainBody != null && change.host.mainBody != FlightGlobals.GetHomeBody();
                     Want(away && Lines.Has("landedaway") ? "landedaway" : "touchdown", big: true);
                     break;
                 case Vessel.Situations.SPLASHED:
-                    if (wasLower) Want(Lines.Has("splashdown") ? "splashdown" : "touchdown", big: true);
+                    if (wasFlying) Want(Lines.Has("splashdown") ? "splashdown" : "touchdown", big: true);
                     break;
                 case Vessel.Situations.ORBITING:
                     Want("orbit", big: true);
@@ -797,14 +797,14 @@ namespace KerbalNews
             // Growing or whole, he goes behind the game's own screens.
             if (t > 0f && GameOnTop()) return;
             float age = clock - onAt;
-            bool live = offAt < 0f && age > StaticTime;
+            bool onAir = offAt < 0f && age > StaticTime;
             // The corner buttons: growing (small only) and taking it back
             // (whole only).
             Rect grow = GrowButton(box);
             Rect shrink = ShrinkButton();
             // Clicks only count once he is live; a click on the grow button needs the mouse over
             // the box long enough for it to show (hover above 0.5).
-            if (e.type == EventType.MouseDown && e.button == 0 && live) {
+            if (e.type == EventType.MouseDown && e.button == 0 && onAir) {
                 if (show == Show.Small && whole <= 0f && hover > 0.5f && grow.Contains(e.mousePosition)) { GoWhole(); e.Use(); return; }
                 if (show == Show.Whole && whole >= 1f && shrink.Contains(e.mousePosition)) { GoSmall(); e.Use(); }
                 return;
@@ -812,7 +812,7 @@ namespace KerbalNews
             // Everything below draws, so only on Repaint.
             if (e.type != EventType.Repaint) return;
             Styles();
-            bool over = show == Show.Small && whole <= 0f && live && box.Contains(e.mousePosition);
+            bool over = show == Show.Small && whole <= 0f && onAir && box.Contains(e.mousePosition);
             hover = Mathf.MoveTowards(hover, over ? 1f : 0f, frameStep / 0.15f);
             // His window: on his static at first, and - in his whole-screen
             // mode - growing to the screen as it goes, his border with it.
@@ -830,7 +830,7 @@ namespace KerbalNews
             // "LIVE" from the channel, and its name, across the screen in his
             // whole-screen mode.
             float banner = Mathf.Clamp01((t - 0.6f) / 0.4f);
-            float friendly = Mathf.Clamp01(1f - t * 3f);
+            float nameBar = Mathf.Clamp01(1f - t * 3f);
             if (banner > 0f) {
                 float height = Screen.height * 0.09f;
                 Fill(new Rect(0, Screen.height * 0.74f, Screen.width, height), new Color(0.03f, 0.07f, 0.18f, 0.88f * banner));
@@ -842,12 +842,12 @@ namespace KerbalNews
                 GUI.color = Color.white;
             }
             // The small box's own "LIVE" and name, at the foot of the box.
-            if (friendly > 0f) {
+            if (nameBar > 0f) {
                 float height = Mathf.Max(18f, picture.height * 0.13f);
                 Rect bar = new Rect(picture.x - 3, picture.yMax + 3, picture.width + 6, height);
-                Fill(bar, new Color(0.03f, 0.07f, 0.18f, 0.9f * friendly));
-                Fill(new Rect(bar.x + 6, bar.y + height * 0.15f, height * 1.5f, height * 0.7f), new Color(0.8f, 0.1f, 0.1f, friendly));
-                GUI.color = new Color(1f, 1f, 1f, friendly);
+                Fill(bar, new Color(0.03f, 0.07f, 0.18f, 0.9f * nameBar));
+                Fill(new Rect(bar.x + 6, bar.y + height * 0.15f, height * 1.5f, height * 0.7f), new Color(0.8f, 0.1f, 0.1f, nameBar));
+                GUI.color = new Color(1f, 1f, 1f, nameBar);
                 GUI.Label(new Rect(bar.x + 6, bar.y + height * 0.15f, height * 1.5f, height * 0.7f), "LIVE", tagStyle);
                 GUI.Label(new Rect(bar.x + 12 + height * 1.5f, bar.y, bar.width - height * 1.5f - 16, height), "KNN" + (watching.Length > 0 ? " · " + watching : ""), smallStyle);
                 GUI.color = Color.white;
@@ -877,20 +877,20 @@ namespace KerbalNews
             Rect him = new Rect(box.x - 3 - gap, box.y - 3 - gap, box.width + 6 + gap * 2, box.height + 6 + barHeight + gap * 2);
             // Captions clear of his box and its bar are left where they are.
             if (!caption.Overlaps(him)) return caption;
-            float sink = Screen.width * 0.3f;
+            float room = Screen.width * 0.3f;
             float inset = Mathf.Max(Screen.width * 0.045f, 56f);
             if (box.center.x > Screen.width * 0.5f) {
                 float left = him.x;
                 // Boxes on the right push the captions left: they end where the box begins and
                 // begin no further left than the inset, keeping at least 30% of the screen's width
                 // where possible.
-                float width = Mathf.Max(inset, Mathf.Min(caption.x, left - sink));
-                return new Rect(width, caption.y, Mathf.Max(0f, left - width), caption.height);
+                float start = Mathf.Max(inset, Mathf.Min(caption.x, left - room));
+                return new Rect(start, caption.y, Mathf.Max(0f, left - start), caption.height);
             }
             float from = him.xMax;
             // Boxes on the left push them right, to no further than the inset from the right-hand
             // edge.
-            float to = Mathf.Min(Screen.width - inset, Mathf.Max(caption.xMax, from + sink));
+            float to = Mathf.Min(Screen.width - inset, Mathf.Max(caption.xMax, from + room));
             return new Rect(from, caption.y, Mathf.Max(0f, to - from), caption.height);
         }
 
@@ -945,13 +945,13 @@ namespace KerbalNews
         // out from its middle.
         private static Rect Inset(float a)
         {
-            float base_box = Screen.width * 0.5f;
-            float h_box = base_box * 9f / 16f;
+            float width = Screen.width * 0.5f;
+            float height = width * 9f / 16f;
             float grow = Mathf.SmoothStep(0f, 1f, a);
             // The flight's box is half the screen wide, 16:9, its right edge at 95.5% of the width
             // and its middle at 40% of the height.
-            Rect full = new Rect(Screen.width * 0.955f - base_box, Screen.height * 0.4f - h_box * 0.5f, base_box, h_box);
-            return new Rect(full.center.x - base_box * grow * 0.5f, full.center.y - h_box * grow * 0.5f, base_box * grow, h_box * grow);
+            Rect full = new Rect(Screen.width * 0.955f - width, Screen.height * 0.4f - height * 0.5f, width, height);
+            return new Rect(full.center.x - width * grow * 0.5f, full.center.y - height * grow * 0.5f, width * grow, height * grow);
         }
 
         // The flight growing out beside the anchor, under a "LIVE" of its
@@ -963,11 +963,11 @@ namespace KerbalNews
             if (flight != null) GUI.DrawTexture(box, flight, ScaleMode.ScaleAndCrop, false);
             else Fill(box, new Color(0.02f, 0.03f, 0.06f));
             if (a < 0.7f) return;
-            float now = Mathf.Clamp01((a - 0.7f) / 0.3f);
+            float tagShown = Mathf.Clamp01((a - 0.7f) / 0.3f);
             float height = Mathf.Max(18f, box.height * 0.075f);
             Rect tag = new Rect(box.x + height * 0.4f, box.y + height * 0.4f, height * 1.9f, height);
-            Fill(tag, new Color(0.8f, 0.1f, 0.1f, now));
-            GUI.color = new Color(1f, 1f, 1f, now);
+            Fill(tag, new Color(0.8f, 0.1f, 0.1f, tagShown));
+            GUI.color = new Color(1f, 1f, 1f, tagShown);
             GUI.Label(tag, "LIVE", tagStyle);
             GUI.color = Color.white;
         }
@@ -1022,8 +1022,8 @@ namespace KerbalNews
         {
             if (gameStatic == null) {
                 try {
-                    KerbalPortraitGallery instance = KerbalPortraitGallery.Instance;
-                    if (instance != null && instance.portraitPrefab != null) gameStatic = instance.portraitPrefab.overlayImg;
+                    KerbalPortraitGallery gallery = KerbalPortraitGallery.Instance;
+                    if (gallery != null && gallery.portraitPrefab != null) gameStatic = gallery.portraitPrefab.overlayImg;
                 } catch (Exception) { }
             }
             return gameStatic;
