@@ -18,7 +18,7 @@ namespace KerbalNews
     /// its own lamps. The game's sun is kept off that layer, so it does not light this stage as well as the world, and the
     /// ambient light and fog are swapped for the studio's own only while the studio camera draws.
     /// </summary>
-    internal sealed class Studio                                                           // Sealed. It is a member of Bulletin.
+    internal sealed class Studio
     {
         /// <summary>
         /// Only the studio camera and the studio lamps take this layer in their culling masks, and
@@ -92,7 +92,7 @@ namespace KerbalNews
 
         /// <summary>Where the building takes its time.</summary>
         readonly double[] took = new double[Steps];
-        readonly List<Texture2D> made2 = new List<Texture2D>();
+        readonly List<Texture2D> madeTextures = new List<Texture2D>();
         readonly List<Mesh> madeMeshes = new List<Mesh>();
         readonly List<Material> madeMaterials = new List<Material>();
         int collectionsWere = 0;
@@ -194,8 +194,8 @@ namespace KerbalNews
             // The render texture holds GPU memory, so it is released before the object itself is
             // destroyed.
             if (Picture != null) { Picture.Release(); UnityEngine.Object.Destroy(Picture); Picture = null; }
-            foreach (Texture2D t in made2) if (t != null) UnityEngine.Object.Destroy(t);
-            made2.Clear();
+            foreach (Texture2D t in madeTextures) if (t != null) UnityEngine.Object.Destroy(t);
+            madeTextures.Clear();
             // Destroying the root takes every child with it: anchor, set, lamps, camera. The
             // meshes, materials and textures made by hand are not children, so they are destroyed
             // from their own lists.
@@ -218,30 +218,30 @@ namespace KerbalNews
 
         void MakeAnchor()
         {
-            GameObject made = AssetBase.GetPrefab("kerbalMale");
-            if (made == null) return;
+            GameObject prefab = AssetBase.GetPrefab("kerbalMale");
+            if (prefab == null) return;
 
             GameObject shell = new GameObject("Kerbal News: anchor");
             // Kept inactive while parts are stripped, so the prefab's scripts never get an Awake
             // or Start on a live object.
             shell.SetActive(false);                      // Stripped and aimed before it exists anywhere that ticks.
             shell.transform.SetParent(root.transform, false);
-            GameObject a = UnityEngine.Object.Instantiate(made, shell.transform);
-            a.transform.localPosition = Vector3.zero;
-            a.transform.localRotation = Quaternion.identity;
+            GameObject kerbal = UnityEngine.Object.Instantiate(prefab, shell.transform);
+            kerbal.transform.localPosition = Vector3.zero;
+            kerbal.transform.localRotation = Quaternion.identity;
 
             // DestroyImmediate, so the components are gone before the shell is activated at the
             // end. A deferred Destroy would let them wake first.
-            foreach (MonoBehaviour j in a.GetComponentsInChildren<MonoBehaviour>(true)) UnityEngine.Object.DestroyImmediate(j);
-            foreach (Collider c in a.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(c);
-            foreach (Rigidbody r in a.GetComponentsInChildren<Rigidbody>(true)) UnityEngine.Object.DestroyImmediate(r);
-            foreach (AudioSource s in a.GetComponentsInChildren<AudioSource>(true)) UnityEngine.Object.DestroyImmediate(s);
-            foreach (FlareLayer f in a.GetComponentsInChildren<FlareLayer>(true)) UnityEngine.Object.DestroyImmediate(f);
-            foreach (Camera c in a.GetComponentsInChildren<Camera>(true)) UnityEngine.Object.DestroyImmediate(c);
-            foreach (Light l in a.GetComponentsInChildren<Light>(true)) UnityEngine.Object.DestroyImmediate(l);
+            foreach (MonoBehaviour j in kerbal.GetComponentsInChildren<MonoBehaviour>(true)) UnityEngine.Object.DestroyImmediate(j);
+            foreach (Collider c in kerbal.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(c);
+            foreach (Rigidbody r in kerbal.GetComponentsInChildren<Rigidbody>(true)) UnityEngine.Object.DestroyImmediate(r);
+            foreach (AudioSource s in kerbal.GetComponentsInChildren<AudioSource>(true)) UnityEngine.Object.DestroyImmediate(s);
+            foreach (FlareLayer f in kerbal.GetComponentsInChildren<FlareLayer>(true)) UnityEngine.Object.DestroyImmediate(f);
+            foreach (Camera c in kerbal.GetComponentsInChildren<Camera>(true)) UnityEngine.Object.DestroyImmediate(c);
+            foreach (Light l in kerbal.GetComponentsInChildren<Light>(true)) UnityEngine.Object.DestroyImmediate(l);
 
             // The helmet, the visor and the light they cast are switched off: the anchor sits in his suit.
-            foreach (Renderer r in a.GetComponentsInChildren<Renderer>(true))
+            foreach (Renderer r in kerbal.GetComponentsInChildren<Renderer>(true))
             {
                 string n = r.name.ToLowerInvariant();
                 // Substring match on the lowercased renderer name, so any piece named with
@@ -256,7 +256,7 @@ namespace KerbalNews
             Dictionary<Texture, Texture2D> suited = new Dictionary<Texture, Texture2D>();
             Stopwatch suitSw = Stopwatch.StartNew();
             int notShown = 0, dyed = 0;
-            foreach (Renderer r in a.GetComponentsInChildren<Renderer>(true))
+            foreach (Renderer r in kerbal.GetComponentsInChildren<Renderer>(true))
             {
                 r.shadowCastingMode = ShadowCastingMode.On;
                 r.receiveShadows = true;
@@ -279,7 +279,7 @@ namespace KerbalNews
                     {
                         tex = Suited(m.mainTexture);
                         suited[m.mainTexture] = tex;
-                        if (tex != null) made2.Add(tex);
+                        if (tex != null) madeTextures.Add(tex);
                     }
                     if (tex != null)
                     {
@@ -294,49 +294,49 @@ namespace KerbalNews
             suitedMs = suitSw.Elapsed.TotalMilliseconds;
             suitedSaid = string.Format("{0} made for {1} materials, {2} not shown left", suited.Count, dyed, notShown);
 
-            Dress(a);
+            Dress(kerbal);
 
             shell.SetActive(true);
-            anchor = a.transform;
+            anchor = kerbal.transform;
             // The helmet and expression parameters exist only in some controllers, so which ones
             // are present is recorded once here and checked every frame.
-            face = a.GetComponentInChildren<Animator>(true);
+            face = kerbal.GetComponentInChildren<Animator>(true);
             if (face != null)
                 foreach (AnimatorControllerParameter p in face.parameters)
                 {
                     if (p.nameHash == idExpression) hasExpression = true;
                     if (p.nameHash == idHelmet) hasHelmet = true;
                 }
-            Transform jnt = null;
-            foreach (Transform t in a.GetComponentsInChildren<Transform>(true))
+            Transform found = null;
+            foreach (Transform t in kerbal.GetComponentsInChildren<Transform>(true))
             {
                 string n = t.name.ToLowerInvariant();
                 if (n.Contains("jaw"))
                 {
                     // The low jaw is preferred where there is one.
-                    if (jnt == null || (n.Contains("low") && !jnt.name.ToLowerInvariant().Contains("low"))) jnt = t;
+                    if (found == null || (n.Contains("low") && !found.name.ToLowerInvariant().Contains("low"))) found = t;
                 }
             }
-            jaw = jnt;
+            jaw = found;
             // The rest pose. Mouth always rotates from this, so the opening never accumulates
             // across frames.
             if (jaw != null) jawRest = jaw.localRotation;
 
-            rig = new MouthRig(a.transform);
+            rig = new MouthRig(kerbal.transform);
             Debug.Log("[Kerbal News] " + rig.Said);
 
             // Taken after dressing and activation, so the suit's renderer is part of the box that
             // the set and the camera are measured from.
-            anchorBounds = BoundsOf(a);
+            anchorBounds = BoundsOf(kerbal);
         }
 
         /// <summary>
         /// The suit, built from the suit model and worn on the game's own skeleton in place of the bare body.
         /// </summary>
-        void Dress(GameObject made)
+        void Dress(GameObject kerbal)
         {
             SkinnedMeshRenderer body = null;
-            foreach (SkinnedMeshRenderer r in made.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            foreach (SkinnedMeshRenderer r in kerbal.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 if (r.name == "body01") body = r;
             // Without the game's body01 skinned renderer there are no bind poses to skin the suit
             // to, so the bare anchor stays.
@@ -354,17 +354,17 @@ namespace KerbalNews
             worn.transform.localPosition = body.transform.localPosition;
             worn.transform.localRotation = body.transform.localRotation;
             worn.transform.localScale = body.transform.localScale;
-            SkinnedMeshRenderer r2 = worn.AddComponent<SkinnedMeshRenderer>();
-            r2.sharedMesh = mesh;
+            SkinnedMeshRenderer suitRenderer = worn.AddComponent<SkinnedMeshRenderer>();
+            suitRenderer.sharedMesh = mesh;
             // Shares the body's bone array, so bone index k in the suit model drives the same
             // transform as in body01.
-            r2.bones = body.bones;                       // The same skeleton, so the suit moves with him.
-            r2.rootBone = body.rootBone;
+            suitRenderer.bones = body.bones;             // The same skeleton, so the suit moves with him.
+            suitRenderer.rootBone = body.rootBone;
             // The suit's bounds come from its bind pose. Updating offscreen keeps it from being
             // culled while the posed body lies outside those bounds.
-            r2.updateWhenOffscreen = true;
-            r2.shadowCastingMode = ShadowCastingMode.On;
-            r2.receiveShadows = true;
+            suitRenderer.updateWhenOffscreen = true;
+            suitRenderer.shadowCastingMode = ShadowCastingMode.On;
+            suitRenderer.receiveShadows = true;
 
             Shader shader = Shader.Find("KSP/Diffuse") ?? Shader.Find("Diffuse");
             Material[] mats = new Material[materials.Count];
@@ -374,7 +374,7 @@ namespace KerbalNews
                                                  color = suitColours.TryGetValue(materials[i], out Color c) ? c : Color.grey };
                 madeMaterials.Add(mats[i]);
             }
-            r2.sharedMaterials = mats;
+            suitRenderer.sharedMaterials = mats;
             // Done last, so the body stays visible if anything above returns early.
             body.enabled = false;                        // The suit is him now.
         }
@@ -395,14 +395,14 @@ namespace KerbalNews
             mic.layer = Layer;
 
             // Flattened to the ground plane, so the microphone turns only about the vertical.
-            Vector3 sideway = mouth - foot; sideway.y = 0;
+            Vector3 toMouth = mouth - foot; toMouth.y = 0;
             // When the mouth stands straight above the foot there is no direction left, so it
             // faces back along the anchor's front instead.
-            if (sideway.sqrMagnitude < 1e-6f) sideway = -Front;
+            if (toMouth.sqrMagnitude < 1e-6f) toMouth = -Front;
             float scale = 0.8f * h;
-            // Looks along -sideway, that is, away from the mouth. The model's +Z is then its back,
+            // Looks along -toMouth, that is, away from the mouth. The model's +Z is then its back,
             // and its front points at the anchor.
-            mic.transform.SetPositionAndRotation(foot, Quaternion.LookRotation(-sideway.normalized, Vector3.up));
+            mic.transform.SetPositionAndRotation(foot, Quaternion.LookRotation(-toMouth.normalized, Vector3.up));
             mic.transform.localScale = Vector3.one * scale;
 
             mic.AddComponent<MeshFilter>().sharedMesh = mesh;
@@ -461,17 +461,17 @@ namespace KerbalNews
         {
             if (source == null) return null;
             // Capped at 1024 a side, so a larger game texture is scaled down by the blit.
-            int w = Mathf.Min(source.width, 1024), hh = Mathf.Min(source.height, 1024);
+            int width = Mathf.Min(source.width, 1024), height = Mathf.Min(source.height, 1024);
             // Blitting through a render texture gives readable pixels even when the source texture
             // is not readable.
-            RenderTexture blit = RenderTexture.GetTemporary(w, hh, 0, RenderTextureFormat.ARGB32);
+            RenderTexture blit = RenderTexture.GetTemporary(width, height, 0, RenderTextureFormat.ARGB32);
             RenderTexture prev = RenderTexture.active;
             try
             {
                 Graphics.Blit(source, blit);
                 RenderTexture.active = blit;
-                Texture2D tex = new Texture2D(w, hh, TextureFormat.RGBA32, true) { name = "Kerbal News: the anchor's suit" };
-                tex.ReadPixels(new Rect(0, 0, w, hh), 0, 0);
+                Texture2D tex = new Texture2D(width, height, TextureFormat.RGBA32, true) { name = "Kerbal News: the anchor's suit" };
+                tex.ReadPixels(new Rect(0, 0, width, height), 0, 0);
                 Color32[] px = tex.GetPixels32();
                 for (int i = 0; i < px.Length; i++)
                 {
@@ -563,7 +563,7 @@ namespace KerbalNews
             Fit(g, name, shader, colour);
             g.transform.position = at;
             g.transform.rotation = Quaternion.LookRotation(front, Vector3.up);
-            g.transform.localScale = new Vector3(size.x, size.y, size.z);
+            g.transform.localScale = size;
             return g;
         }
 
